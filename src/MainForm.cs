@@ -426,9 +426,10 @@ namespace VelnoLin
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
-            // Sizes the client once the handle exists, so DeviceDpi reflects the monitor the
-            // window is on.
-            ApplyWindowSize(DeviceDpi);
+            // Sizes the client once the handle exists, so the DPI of its Graphics reflects the
+            // monitor the window is on.
+            using (var g = CreateGraphics())
+                ApplyWindowSize((int)g.DpiX);
         }
 
         private void ApplyWindowSize(int dpi)
@@ -447,14 +448,6 @@ namespace VelnoLin
             logical = Math.Min(logical, area.Height * 0.95f * DesignWidth / DesignHeight);
 
             ClientSize = new Size((int)Math.Round(logical), (int)Math.Round(logical * DesignHeight / DesignWidth));
-        }
-
-        protected override void OnDpiChanged(DpiChangedEventArgs e)
-        {
-            base.OnDpiChanged(e);
-            // Recomputes the size for the new monitor's DPI when the window is moved between
-            // displays.
-            ApplyWindowSize(e.DeviceDpiNew);
         }
 
         protected override void OnResize(EventArgs e)
