@@ -34,6 +34,8 @@ if [ ! -e "$state/cert.pem" ]; then
         -addext 'subjectAltName=DNS:game-portal.example,DNS:game-site.example' \
         -keyout "$state/key.pem" -out "$state/cert.pem" 2>/dev/null
 fi
+# cert-sync drops a new certificate whose subject's hashed file already holds an older one.
+rm -f "${XDG_CONFIG_HOME:-$HOME/.config}/.mono/new-certs/Trust/$(openssl x509 -subject_hash -noout -in "$state/cert.pem").0"
 cert-sync --quiet --user "$state/cert.pem"
 
 python3 "$stubs/server.py" "$state/cert.pem" "$state/key.pem" 2>>"$STUB_LOG_DIR/server.log" &
