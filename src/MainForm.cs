@@ -866,13 +866,13 @@ namespace VelnoLin
                 if (news.Tickers.Count > 0)
                     tickerText = string.Join("     •     ", news.Tickers.Select(t => string.IsNullOrEmpty(t.Date) ? t.Title : t.Date + ": " + t.Title));
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (lifetime.IsCancellationRequested)
             {
-                // Returns without repainting, because cancellation happens only when the window is
-                // closing.
+                // Returns without repainting, because the window is closing. A request that ran
+                // past the client's timeout is reported below instead.
                 return;
             }
-            catch (Exception ex) when (ex is HttpRequestException || ex is IOException || ex is ArgumentException)
+            catch (Exception ex) when (ex is HttpRequestException || ex is IOException || ex is ArgumentException || ex is OperationCanceledException)
             {
                 Logger.Warn("News unavailable: " + ex.Message);
                 newsMessage = "Não foi possível carregar as notícias.";
@@ -997,7 +997,7 @@ namespace VelnoLin
                 SetStatus(firstInstall ? $"Instalação concluída — versão {result.Version}" : $"Cliente atualizado — versão {result.Version}{detail}", SuccessColor);
                 firstInstall = false;
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (lifetime.IsCancellationRequested)
             {
             }
             catch (UpdateException ex)
@@ -1006,7 +1006,7 @@ namespace VelnoLin
                 // The retry runs the same kind of check that failed.
                 SetStatus(ex.Message + " Clique para tentar novamente.", ErrorColor, () => CheckClientAsync(fullCheck));
             }
-            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is HttpRequestException)
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is HttpRequestException || ex is OperationCanceledException)
             {
                 Logger.Error("Update failed", ex);
                 SetStatus("Falha ao atualizar os arquivos do jogo. Clique para tentar novamente.", ErrorColor, () => CheckClientAsync(fullCheck));

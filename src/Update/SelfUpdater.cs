@@ -32,7 +32,8 @@ namespace VelnoLin.Update
 
         /// <summary>
         /// True once the new launcher has been started; false, with everything put back, on any
-        /// download, check, file or start failure. Cancellation propagates.
+        /// download (a timeout included), check, file or start failure. Cancellation of the token
+        /// propagates.
         /// </summary>
         public static async Task<bool> TryUpdateAsync(HttpClient http, LauncherUpdateInfo info, CancellationToken token)
         {
@@ -53,7 +54,8 @@ namespace VelnoLin.Update
                 return true;
             }
             catch (Exception ex) when (ex is HttpRequestException || ex is IOException || ex is UnauthorizedAccessException
-                                       || ex is Win32Exception || ex is InvalidDataException)
+                                       || ex is Win32Exception || ex is InvalidDataException
+                                       || ex is OperationCanceledException && !token.IsCancellationRequested)
             {
                 Logger.Warn("Launcher self-update failed: " + ex.Message);
                 DeleteQuietly(newPath);

@@ -164,5 +164,15 @@ namespace VelnoLin.Tests
             Assert.False(File.Exists(exe + ".new"));
             Assert.False(File.Exists(exe + ".old"));
         }
+
+        [Fact]
+        public async Task DownloadTimeoutFailsTheSelfUpdateInsteadOfCancellingIt()
+        {
+            // The exception HttpClient throws when a request runs past its Timeout.
+            var http = FakeHandler.Client(_ => throw new TaskCanceledException());
+
+            Assert.False(await SelfUpdater.TryUpdateAsync(http, Entry("99.0"), CancellationToken.None));
+            Assert.True(File.Exists(typeof(SelfUpdater).Assembly.Location));
+        }
     }
 }
