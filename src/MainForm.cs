@@ -209,6 +209,7 @@ namespace VelnoLin
         /// Kept so ShowSettingsMenu can open the menu under this button's on-screen position.
         /// </summary>
         private readonly ImageButton settingsButton;
+        private readonly ImageButton playButton;
 
         // ─────────────────────────────────────────────────────────────────────
         //  Layout, in design pixels
@@ -323,8 +324,8 @@ namespace VelnoLin
                 "settings_normal", "settings_hover", "settings_pressed", "Opções", ShowSettingsMenu);
 
             // ── Play button ───────────────────────────────────────────────────
-            var caminate = new SizeF(523.6f, 113.3f);
-            playButton = AddButton(new RectangleF(NewsBounds.X + (NewsBounds.Width - caminate.Width) / 2, ProgressBounds.Bottom - caminate.Height, caminate.Width, caminate.Height),
+            var playSize = new SizeF(523.6f, 113.3f);
+            playButton = AddButton(new RectangleF(NewsBounds.X + (NewsBounds.Width - playSize.Width) / 2, ProgressBounds.Bottom - playSize.Height, playSize.Width, playSize.Height),
                 "play_normal", "play_hover", "play_pressed", null, LaunchGame);
             // Enabled only after CheckClientAsync finishes successfully; CheckClientAsync turns it
             // off again at the start of each run.
@@ -335,11 +336,6 @@ namespace VelnoLin
             // The timer itself starts in OnShown, so no ticks arrive before the window is visible.
             animationTimer.Tick += OnAnimationTick;
         }
-
-        /// <summary>
-        /// Declared after the constructor but assigned inside it, which a readonly field allows.
-        /// </summary>
-        private readonly ImageButton playButton;
 
         private void BuildSettingsMenu()
         {
