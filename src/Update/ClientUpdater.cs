@@ -192,7 +192,7 @@ namespace VelnoLin.Update
             Report();
 
             // At most four files download concurrently; the rest wait on the semaphore.
-            var throttle = new SemaphoreSlim(4);
+            var throttle = new SemaphoreSlim(LauncherConfig.ParallelDownloads);
             try
             {
                 // ToList starts every task immediately, and WhenAll rethrows the first failure
@@ -224,10 +224,9 @@ namespace VelnoLin.Update
 
         private async Task DownloadFileWithRetryAsync(ManifestEntry entry, string localPath, Action<long> onBytes, CancellationToken token)
         {
-            const int maxAttempts = 3;
             // Attempts wait 2 and then 4 seconds between tries; a third failure, a cancellation or
             // any other exception type propagates.
-            for (int attempt = 1; attempt <= maxAttempts; attempt++)
+            for (int attempt = 1; attempt <= LauncherConfig.DownloadAttempts; attempt++)
             {
                 // Counts the bytes reported by this attempt alone, so a failed attempt can take
                 // exactly that amount back out of the shared total.
@@ -237,7 +236,7 @@ namespace VelnoLin.Update
                     await DownloadFileAsync(entry, localPath, bytes => { reported += bytes; onBytes(bytes); }, token).ConfigureAwait(false);
                     return;
                 }
-                catch (Exception ex) when (attempt < maxAttempts && !token.IsCancellationRequested && (ex is HttpRequestException || ex is IOException || ex is UpdateException))
+                catch (Exception ex) when (attempt < LauncherConfig.DownloadAttempts && !token.IsCancellationRequested && (ex is HttpRequestException || ex is IOException || ex is UpdateException))
                 {
                     Logger.Warn("Download attempt " + attempt + " failed for " + entry.Path + ": " + ex.Message);
                     onBytes(-reported); // roll back the bar progress of this attempt
