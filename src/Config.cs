@@ -13,6 +13,8 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace VelnoLin
 {
@@ -64,7 +66,7 @@ namespace VelnoLin
             get { return new RemoteConfig().Sanitized(); }
         }
 
-        public static async System.Threading.Tasks.Task<RemoteConfig> LoadAsync(System.Net.Http.HttpClient http, System.Threading.CancellationToken token)
+        public static async Task<RemoteConfig> LoadAsync(HttpClient http, CancellationToken token)
         {
             // The tick count makes every request URL distinct, so an HTTP cache cannot answer with
             // an older copy.
@@ -73,7 +75,7 @@ namespace VelnoLin
             {
                 // The linked source ends the request on either the caller's token or the 10-second
                 // timer, whichever comes first.
-                using (var timeout = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(token))
+                using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(token))
                 {
                     timeout.CancelAfter(TimeSpan.FromSeconds(10));
                     using (var response = await http.GetAsync(url, timeout.Token).ConfigureAwait(false))
@@ -168,8 +170,7 @@ namespace VelnoLin
 
         private static string ValidUrl(string value, string fallback)
         {
-            Uri uri;
-            return Uri.TryCreate(value?.Trim(), UriKind.Absolute, out uri)
+            return Uri.TryCreate(value?.Trim(), UriKind.Absolute, out Uri uri)
                    && uri.Scheme == Uri.UriSchemeHttps
                 ? uri.AbsoluteUri
                 : fallback;
@@ -226,7 +227,7 @@ namespace VelnoLin
         /// Null when Version is missing or not a dotted numeric version such as 1.2.3, which makes
         /// IsValid fail.
         /// </summary>
-        public System.Version ParsedVersion { get { System.Version v; return System.Version.TryParse(Version, out v) ? v : null; } }
+        public System.Version ParsedVersion { get { return System.Version.TryParse(Version, out System.Version v) ? v : null; } }
 
         /// <summary>
         /// Needs a parseable version, an absolute HTTPS URL, a 64-digit hash after trimming and

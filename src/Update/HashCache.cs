@@ -27,7 +27,7 @@ namespace VelnoLin.Update
         /// <summary>A missing or unreadable cache file gives an empty cache.</summary>
         public static HashCache Load(string gameRoot)
         {
-            var cache = new HashCache(System.IO.Path.Combine(gameRoot, FileName));
+            var cache = new HashCache(Path.Combine(gameRoot, FileName));
             try
             {
                 if (!File.Exists(cache.path))
